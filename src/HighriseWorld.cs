@@ -386,6 +386,7 @@ namespace MW2Highrise {
             // Layer and transform changes must reach the physics scene before the navigation build
             // and the captures raycast against it.
             Physics.SyncTransforms();
+            StairAdaptation.Build(transform);
             ConfigureLighting();
             if (Plugin.Testing) { CaptureViews(null); }
             // In testing without cached navigation, the cache is skipped so both graphs are

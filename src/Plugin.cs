@@ -861,7 +861,7 @@ namespace MW2Highrise
             float bestError = float.PositiveInfinity;
             for (int index = 0; index < result.positions.Count; index++)
             {
-                if ((result.forbidden[index] & Navigation.Restriction.Human) != 0)
+                if ((result.forbidden[index] & HullMask.Human) != 0)
                     continue;
                 float error = (result.positions[index] - position).sqrMagnitude;
                 if (error < bestError)
@@ -948,7 +948,7 @@ namespace MW2Highrise
             {
                 if (ground.sectionIds[index] != section
                     || (ground.forbidden[index] &
-                        Navigation.Restriction.Human) != 0) continue;
+                        HullMask.Human) != 0) continue;
                 consider(ground.positions[index]);
             }
 

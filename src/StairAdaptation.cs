@@ -27,8 +27,8 @@ namespace MW2Highrise
                 if (item.name == "Highrise Geometry") root = item.transform;
             if (!root) { Reject("source geometry root missing"); return false; }
             var sourceColliders = new HashSet<Collider>();
-            foreach (var collider in root.GetComponentsInChildren<Collider>())
-                if (collider.enabled && !collider.isTrigger) sourceColliders.Add(collider);
+            foreach (var candidate in root.GetComponentsInChildren<Collider>())
+                if (candidate.enabled && !candidate.isTrigger) sourceColliders.Add(candidate);
             if (sourceColliders.Count == 0) { Reject("no active source colliders"); return false; }
             // Syncs pending transform changes before the raycasts, so the queries see current
             // collider positions.
