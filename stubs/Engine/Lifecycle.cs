@@ -271,18 +271,18 @@ namespace UnityEngine
     {
         // Each frame advances the clock by this fixed step, whatever the wall clock does.
         internal const float Step = .02f;
+        private static double scaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup { get; private set; }
-        public static float time { get; private set; }
+        public static float realtimeSinceStartup => (float)((double)frameCount * Step);
+        public static float time => (float)scaledTime;
         public static float deltaTime => Step * timeScale;
         public static float fixedDeltaTime => Step;
 
         internal static void Advance()
         {
             frameCount++;
-            realtimeSinceStartup += Step;
-            time += deltaTime;
+            scaledTime += deltaTime;
         }
     }
 

@@ -16,7 +16,21 @@ namespace UnityEngine.Networking
 
     public class NetworkManager : MonoBehaviour
     {
-        public static NetworkManager singleton { get; internal set; }
+        private static NetworkManager instance;
+
+        // The game keeps one network manager for the whole process.
+        public static NetworkManager singleton
+        {
+            get
+            {
+                if (instance) return instance;
+                var go = new GameObject("NetworkManager");
+                DontDestroyOnLoad(go);
+                return instance = go.AddComponent<NetworkManager>();
+            }
+        }
+
+
         public int networkPort { get; set; } = 7777;
     }
 

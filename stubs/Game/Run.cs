@@ -165,9 +165,12 @@ namespace RoR2
         private void Start()
         {
             allowNewParticipants = true;
-            uint id = 0;
+            uint id = (uint)NetworkUser.readOnlyInstancesList.Count;
+            foreach (NetworkUser user in NetworkUser.readOnlyInstancesList.ToArray()) OnUserAdded(user);
+            // A local user keeps its network user from one run to the next.
             foreach (LocalUser local in LocalUserManager.readOnlyLocalUsersList)
             {
+                if (NetworkUser.readOnlyInstancesList.Any(u => u.localUser == local)) continue;
                 var go = new GameObject("NetworkUser");
                 DontDestroyOnLoad(go);
                 NetworkUser user = go.AddComponent<NetworkUser>();
