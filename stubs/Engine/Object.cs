@@ -12,18 +12,18 @@ namespace UnityEngine
     {
         private static int nextId;
         private string objectName = "";
-        internal int id = ++nextId;
+        internal int instanceId = ++nextId;
         internal bool destroyed;
 
         public virtual string name { get => objectName; set => objectName = value; }
-        public int GetInstanceID() => id;
+        public int GetInstanceID() => instanceId;
 
         private static bool Dead(Object o) => (object)o == null || o.destroyed;
         public static implicit operator bool(Object o) => !Dead(o);
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
-        public override int GetHashCode() => id;
+        public override int GetHashCode() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         public static T Instantiate<T>(T original) where T : Object
@@ -36,7 +36,7 @@ namespace UnityEngine
                 return (T)(Object)copy.components[component.gameObject.components.IndexOf(component)];
             }
             var clone = (T)original.MemberwiseClone();
-            clone.id = ++nextId;
+            clone.instanceId = ++nextId;
             clone.name = original.name + "(Clone)";
             Lifecycle.CopyFields(clone, null, null);
             Lifecycle.Send(clone, "Awake");

@@ -238,7 +238,10 @@ namespace RoR2
         {
             string[] words = cmd.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0) return;
-            MethodInfo command = AppDomain.CurrentDomain.GetAssemblies().SelectMany(Types)
+            // The game and the mods built against it hold the commands.
+            string game = typeof(Console).Assembly.GetName().Name;
+            MethodInfo command = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a.GetName().Name == game || a.GetReferencedAssemblies().Any(r => r.Name == game)).SelectMany(Types)
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                 .FirstOrDefault(m => m.GetCustomAttribute<ConCommandAttribute>()?.commandName == words[0]);
             if (command == null)
