@@ -193,7 +193,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -277,7 +276,6 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)((double)frameCount * Step);
         public static float time => (float)scaledTime;
         public static float deltaTime => Step * timeScale;
-        public static float fixedDeltaTime => Step;
 
         internal static void Advance()
         {
@@ -317,8 +315,6 @@ namespace UnityEngine
         /// <summary>The code passed to Quit; null while the player runs.</summary>
         public static int? exitCode { get; private set; }
 
-        public static void Quit() => Quit(0);
-
         public static void Quit(int code)
         {
             if (exitCode != null) return;
@@ -329,8 +325,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Error  : Unity Log] " + exception);
     }

@@ -549,9 +549,6 @@ namespace UnityEngine
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) =>
             Overlap(start, end, radius, layerMask, q, 1).Count > 0;
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) =>
-            Overlap(position, position, radius, layerMask, q, int.MaxValue).ToArray();
-
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask,
             QueryTriggerInteraction q) => Overlap(point0, point1, radius, layerMask, q, int.MaxValue).ToArray();
 

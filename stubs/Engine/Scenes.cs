@@ -7,15 +7,13 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
         internal readonly SceneManager.SceneData data;
         internal Scene(SceneManager.SceneData data) { this.data = data; }
         public string name => data?.name;
-        public bool isLoaded => data != null && data.loaded;
-        public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects() => data == null ? new GameObject[0] : data.roots.ToArray();
         public static bool operator ==(Scene a, Scene b) => a.data == b.data;
         public static bool operator !=(Scene a, Scene b) => a.data != b.data;
@@ -28,7 +26,6 @@ namespace UnityEngine.SceneManagement
         internal sealed class SceneData
         {
             internal string name;
-            internal bool loaded = true;
             internal readonly List<GameObject> roots = new List<GameObject>();
         }
 
@@ -44,7 +41,6 @@ namespace UnityEngine.SceneManagement
         {
             SceneData old = active;
             active = new SceneData { name = sceneName };
-            old.loaded = false;
             foreach (GameObject root in old.roots.ToArray()) Object.Destroy(root);
             sceneLoaded?.Invoke(new Scene(active), LoadSceneMode.Single);
         }

@@ -73,7 +73,7 @@ namespace RoR2
 
     public sealed class ClassicStageInfo : MonoBehaviour
     {
-        public struct BonusInteractibleCreditObject { public GameObject objectThatGrantsPointsIfEnabled; public int points; }
+        public struct BonusInteractibleCreditObject { }
         public static ClassicStageInfo instance { get; private set; }
         public int sceneDirectorInteractibleCredits, sceneDirectorMonsterCredits;
         public BonusInteractibleCreditObject[] bonusInteractibleCreditObjects;
@@ -131,8 +131,6 @@ namespace RoR2
     {
         public SpawnCard spawnCard;
         public int selectionWeight;
-        public bool preventOverhead;
-        public int minimumStageCompletions;
         public SpawnCard GetSpawnCard() => spawnCard;
     }
 
