@@ -56,6 +56,10 @@ namespace Tests
             return UnityEngine.Object.FindObjectOfType<HighriseWorld>();
         }
 
+        // The graph's non-public state, read as the plugin itself reads it.
+        internal static T Field<T>(RoR2.Navigation.NodeGraph graph, string name) => (T)typeof(RoR2.Navigation.NodeGraph)
+            .GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(graph);
+
         internal static CharacterBody Player => NetworkUser.readOnlyInstancesList.Select(u => u.master ? u.master.GetBody() : null).First(b => b);
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using MW2Highrise;
 using RoR2;
 using RoR2.Navigation;
@@ -15,8 +14,15 @@ namespace Tests
     {
         private static readonly Vector3 EastRoof = new Vector3(35f, 67.2592f, 175f), LowerRoof = new Vector3(-50f, 67.2592f, 190f);
 
-        private static T Field<T>(NodeGraph graph, string name) =>
-            (T)typeof(NodeGraph).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(graph);
+        private static (byte[] nodes, bool[] open) Gates(NodeGraph graph) =>
+            (Game.Field<NodeGraph.Node[]>(graph, "nodes").Select(n => n.gateIndex).ToArray(), (bool[])Game.Field<bool[]>(graph, "openGates").Clone());
+
+        private static void AssertGatesAsBefore((byte[] nodes, bool[] open) before, NodeGraph graph)
+        {
+            var now = Gates(graph);
+            Assert.Equal(before.nodes, now.nodes);
+            Assert.Equal(before.open, now.open);
+        }
 
         private static CharacterSpawnCard Card(string name) => (CharacterSpawnCard)Addressables
             .LoadAssetAsync<DccsPool>("RoR2/Base/foggyswamp/dpFoggySwampMonsters.asset").WaitForCompletion()
@@ -37,8 +43,7 @@ namespace Tests
             var sections = new HashSet<int>();
             for (ulong seed = 1; seed <= 8; seed++)
             {
-                byte[] nodeGates = Field<NodeGraph.Node[]>(graph, "nodes").Select(n => n.gateIndex).ToArray();
-                bool[] gates = (bool[])Field<bool[]>(graph, "openGates").Clone();
+                var before = Gates(graph);
                 var request = new DirectorSpawnRequest(Card(card),
                     new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Random }, new Xoroshiro128Plus(seed));
                 request.onSpawnedServer = result => sections.Add(Section(world, result.position));
@@ -46,8 +51,7 @@ namespace Tests
                 Assert.True(spawned);
                 Object.Destroy(spawned.GetComponent<CharacterMaster>().GetBody().gameObject);
                 Object.Destroy(spawned);
-                Assert.Equal(nodeGates, Field<NodeGraph.Node[]>(graph, "nodes").Select(n => n.gateIndex).ToArray());
-                Assert.Equal(gates, Field<bool[]>(graph, "openGates"));
+                AssertGatesAsBefore(before, graph);
             }
             return sections;
         }
@@ -94,12 +98,11 @@ namespace Tests
         {
             Game.OnStage();
             NodeGraph graph = SceneInfo.instance.groundNodes;
-            var names = Field<List<string>>(graph, "gateNames");
-            typeof(NodeGraph).GetField("gateNames", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(graph, new List<string> { "" });
+            var names = Game.Field<List<string>>(graph, "gateNames");
+            Native.Set(graph, "gateNames", new List<string> { "" });
             try
             {
-                byte[] nodeGates = Field<NodeGraph.Node[]>(graph, "nodes").Select(n => n.gateIndex).ToArray();
-                bool[] gates = (bool[])Field<bool[]>(graph, "openGates").Clone();
+                var before = Gates(graph);
                 GameObject first = null, second = null;
                 string output = Game.Output(() =>
                 {
@@ -110,13 +113,9 @@ namespace Tests
                 Assert.Null(second);
                 Assert.Single(output.Split('\n'), line => line.Contains("HIGHRISE section spawn filter refused ground character placement: " +
                     "Ground graph lacks the two reserved temporary placement gates."));
-                Assert.Equal(nodeGates, Field<NodeGraph.Node[]>(graph, "nodes").Select(n => n.gateIndex).ToArray());
-                Assert.Equal(gates, Field<bool[]>(graph, "openGates"));
+                AssertGatesAsBefore(before, graph);
             }
-            finally
-            {
-                typeof(NodeGraph).GetField("gateNames", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(graph, names);
-            }
+            finally { Native.Set(graph, "gateNames", names); }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using MW2Highrise;
 using RoR2;
 using RoR2.Navigation;
@@ -15,9 +14,6 @@ namespace Tests
     /// <summary>The stage inside the test process: ramp, far plane, console travel, cache and boss filter (J6–J9).</summary>
     public class StageTests
     {
-        private static object Field(object target, string name) =>
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-
         [Fact]
         public void RampIsWorldMeshGroundGraphStandsOnAndMissingStairIsRejected()
         {
@@ -96,12 +92,12 @@ namespace Tests
                 Assert.Equal(saved.sectionIds, loaded.sectionIds);
                 Assert.Equal((saved.links, saved.jumpLinks, saved.excluded, saved.components),
                     (loaded.links, loaded.jumpLinks, loaded.excluded, loaded.components));
-                Assert.Equal((NodeGraph.Link[])Field(saved.graph, "links"), (NodeGraph.Link[])Field(loaded.graph, "links"));
-                Assert.Equal((bool[])Field(saved.graph, "openGates"), (bool[])Field(loaded.graph, "openGates"));
-                Assert.Equal((System.Collections.Generic.List<string>)Field(saved.graph, "gateNames"),
-                    (System.Collections.Generic.List<string>)Field(loaded.graph, "gateNames"));
-                var before = (NodeGraph.Node[])Field(saved.graph, "nodes");
-                var after = (NodeGraph.Node[])Field(loaded.graph, "nodes");
+                Assert.Equal(Game.Field<NodeGraph.Link[]>(saved.graph, "links"), Game.Field<NodeGraph.Link[]>(loaded.graph, "links"));
+                Assert.Equal(Game.Field<bool[]>(saved.graph, "openGates"), Game.Field<bool[]>(loaded.graph, "openGates"));
+                Assert.Equal(Game.Field<System.Collections.Generic.List<string>>(saved.graph, "gateNames"),
+                    Game.Field<System.Collections.Generic.List<string>>(loaded.graph, "gateNames"));
+                var before = Game.Field<NodeGraph.Node[]>(saved.graph, "nodes");
+                var after = Game.Field<NodeGraph.Node[]>(loaded.graph, "nodes");
                 for (int i = 0; i < before.Length; i++)
                 {
                     Assert.Equal((before[i].linkListIndex, before[i].gateIndex), (after[i].linkListIndex, after[i].gateIndex));
