@@ -17,6 +17,12 @@ namespace MW2Highrise
         private static string PathOf(string name) =>
             Path.Combine(Plugin.Folder, "highrise-navigation-" + name + ".bin");
 
+        // A graph holds for the layout and scene bundle it was built from; after either changes
+        // it is built again.
+        private static string Stamp() =>
+            File.ReadAllText(Path.Combine(Plugin.Folder, "highrise-layout.json")) + "|" +
+            File.GetLastWriteTimeUtc(Path.Combine(Plugin.Folder, "highrise.scene")).Ticks;
+
         private static object Read(NodeGraph graph, string field) => typeof(NodeGraph)
             .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(graph);
 
@@ -26,8 +32,11 @@ namespace MW2Highrise
             var links = (NodeGraph.Link[])Read(result.graph, "links");
             var names = (List<string>)Read(result.graph, "gateNames");
             var gates = (bool[])Read(result.graph, "openGates");
-            using (var writer = new BinaryWriter(File.Create(PathOf(name))))
+            // Written beside and then moved into place, so a save cut short leaves no part graph.
+            string part = PathOf(name) + ".part";
+            using (var writer = new BinaryWriter(File.Create(part)))
             {
+                writer.Write(Stamp());
                 writer.Write(result.graph.name);
                 writer.Write(result.excluded);
                 writer.Write(nodes.Length);
@@ -50,15 +59,17 @@ namespace MW2Highrise
                 writer.Write(gates.Length);
                 foreach (bool open in gates) writer.Write(open);
             }
+            File.Delete(PathOf(name));
+            File.Move(part, PathOf(name));
             Plugin.Log.LogInfo("HIGHRISE navigation cache saved graph=" + result.graph.name + " nodes=" + nodes.Length +
                 " links=" + links.Length + " path=" + PathOf(name));
         }
 
-        /// <summary>Returns null when no graph of that name was saved.</summary>
+        /// <summary>Returns null when no graph of that name was saved for the current layout and bundle.</summary>
         internal static Navigation.Result Load(string name)
         {
             if (!File.Exists(PathOf(name))) return null;
-            NodeGraph graph = ScriptableObject.CreateInstance<NodeGraph>();
+            NodeGraph graph;
             int excluded;
             NodeGraph.Node[] nodes;
             NodeGraph.Link[] links;
@@ -66,6 +77,8 @@ namespace MW2Highrise
             bool[] gates;
             using (var reader = new BinaryReader(File.OpenRead(PathOf(name))))
             {
+                if (reader.ReadString() != Stamp()) return null;
+                graph = ScriptableObject.CreateInstance<NodeGraph>();
                 graph.name = reader.ReadString();
                 excluded = reader.ReadInt32();
                 nodes = new NodeGraph.Node[reader.ReadInt32()];

@@ -144,7 +144,7 @@ namespace MW2Highrise
 
             // Remember the player, time scale and director states; they are
             // restored when the suite ends, however it ends.
-            Vector3 originalPlayer = player.transform.position;
+            Vector3 originalPlayer = player.footPosition;
             Vector3 originalVelocity = player.characterMotor
                 ? player.characterMotor.velocity : Vector3.zero;
             float originalTimeScale = Time.timeScale;

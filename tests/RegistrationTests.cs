@@ -40,6 +40,21 @@ namespace Tests
         }
 
         [Fact]
+        public void SettingIsAddedOnItsOwnLineAndUnreadableValueKeepsDefault()
+        {
+            using (var install = new Install())
+            {
+                string config = install.PathOf("BepInEx/config/local.mw2highrise.cfg");
+                Directory.CreateDirectory(Path.GetDirectoryName(config));
+                File.WriteAllText(config, "[Other]\nfoo = 1");
+                install.Run("");
+                Assert.StartsWith("[Other]\nfoo = 1\n[Stage]\n", File.ReadAllText(config));
+                File.WriteAllText(config, "[Stage]\nNaturalStageSelection = 1\n");
+                Assert.Contains("HIGHRISE first-stage selection passed=True enabled=True", install.Run("").output);
+            }
+        }
+
+        [Fact]
         public void MissingSceneBundleStopsPlugin()
         {
             using (var install = new Install())

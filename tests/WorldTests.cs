@@ -78,6 +78,11 @@ namespace Tests
                 string built = Regex.Match(first, @"navigation graph=Highrise ground humanStrongComponents=(\d+)").Groups[1].Value;
                 Assert.Contains("cache loaded graph=Highrise ground nodes=", second);
                 Assert.Equal(built, Regex.Match(second, @"cache loaded graph=Highrise ground .* humanStrongComponents=(\d+)").Groups[1].Value);
+                // Graphs saved for another layout are built again.
+                install.EditLayout("\"groundSpacing\": 3.5,", "\"groundSpacing\": 3,");
+                string third = install.Run("highrise_go\n").output;
+                Assert.Contains("navigation visibility begin graph=Highrise ground", third);
+                Assert.DoesNotContain("navigation cache loaded", third);
             }
         }
     }

@@ -443,7 +443,8 @@ namespace UnityEngine
         // roots it tells when the cached world pieces are stale; enabled, trigger, layer and
         // activity are read afresh by every query.
         internal static int edits;
-        // Contact closer than Skin counts as apart, and sweeps are accurate to it.
+        // Contact closer than Skin counts as apart, and sweeps are accurate to it (on long sweeps,
+        // where a float's step is coarser, to a few steps).
         private const float Skin = 1e-5f, Pad = 1e-4f, Far = 1e6f;
         private static readonly List<(Collider collider, Piece[] pieces, Vector3 min, Vector3 max)> colliders =
             new List<(Collider, Piece[], Vector3, Vector3)>();
@@ -695,7 +696,7 @@ namespace UnityEngine
                     if (g1 < -Skin) { inside = x1; break; }
                     if (g2 < -Skin) { inside = x2; break; }
                     float bound = Math.Min(Math.Min(ga + g1 - (x1 - a), g1 + g2 - (x2 - x1)), g2 + gb - (b - x2)) / 2f;
-                    if (bound >= -Skin || b - a < Skin) return false;
+                    if (bound >= -Skin || b - a < Math.Max(Skin, 4e-7f * b)) return false;
                     if (g1 < g2)
                     {
                         (b, gb, x2, g2) = (x2, g2, x1, g1);
@@ -713,7 +714,7 @@ namespace UnityEngine
             if (start <= 0f) return true;
             // Nothing before lo touches; after a miss at m, nothing before m + gap does either.
             float lo = start, hi = inside;
-            while (hi - lo > Skin)
+            while (hi - lo > Math.Max(Skin, 4e-7f * hi))
             {
                 float m = (lo + hi) / 2f, gm = Gap(m);
                 if (gm <= 0f) hi = m;

@@ -214,7 +214,7 @@ namespace RoR2
         private GameObject Place(DirectorSpawnRequest request)
         {
             SpawnCard card = request.spawnCard;
-            NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(card.nodeGraphType) : null;
+            NodeGraph graph = card && SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(card.nodeGraphType) : null;
             if (!card || !graph) return null;
             DirectorPlacementRule rule = request.placementRule;
             Vector3 target = rule.spawnOnTarget ? rule.spawnOnTarget.position : Vector3.zero;

@@ -95,11 +95,15 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            // A value that does not read as the setting's type leaves the default in force.
             if (values.TryGetValue(section + "." + key, out string text))
-                return new ConfigEntry<T> { Value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture) };
+                try { return new ConfigEntry<T> { Value = (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture) }; }
+                catch (FormatException) { return new ConfigEntry<T> { Value = defaultValue }; }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string value = defaultValue is bool flag ? (flag ? "true" : "false") : Convert.ToString(defaultValue, System.Globalization.CultureInfo.InvariantCulture);
-            File.AppendAllText(path, "[" + section + "]\n\n## " + description + "\n# Default value: " + value + "\n" + key + " = " + value + "\n\n");
+            // The section starts on a line of its own, also after a last line with no line end.
+            string lead = File.Exists(path) && !File.ReadAllText(path).EndsWith("\n") ? "\n" : "";
+            File.AppendAllText(path, lead + "[" + section + "]\n\n## " + description + "\n# Default value: " + value + "\n" + key + " = " + value + "\n\n");
             values[section + "." + key] = value;
             return new ConfigEntry<T> { Value = defaultValue };
         }
