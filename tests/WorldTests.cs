@@ -82,7 +82,7 @@ namespace Tests
                 install.EditLayout("\"groundSpacing\": 3.5,", "\"groundSpacing\": 3,");
                 string third = install.Run("highrise_go\n").output;
                 Assert.Contains("navigation visibility begin graph=Highrise ground", third);
-                Assert.DoesNotContain("navigation cache loaded", third);
+                Assert.NotEqual(LastReadyLine(first), LastReadyLine(third));
             }
         }
     }
