@@ -215,7 +215,7 @@ namespace RoR2
         {
             SpawnCard card = request.spawnCard;
             NodeGraph graph = card && SceneInfo.instance ? SceneInfo.instance.GetNodeGraph(card.nodeGraphType) : null;
-            if (!card || !graph) return null;
+            if (!graph) return null;
             DirectorPlacementRule rule = request.placementRule;
             Vector3 target = rule.spawnOnTarget ? rule.spawnOnTarget.position : Vector3.zero;
             var candidates = new List<int>();
