@@ -684,6 +684,7 @@ namespace UnityEngine
         internal static bool Sweep(Piece piece, Vector3 p0, Vector3 p1, float radius, Vector3 d, float maxDistance, out float travel)
         {
             float Gap(float t) => piece.CoreDistance(p0 + d * t, p1 + d * t, out _, out _) - radius - piece.radius;
+            float Accuracy(float t) => Math.Max(Skin, 4e-7f * t);
             travel = 0f;
             float a = 0f, b = maxDistance, start = Gap(0f), ga = start, gb = Gap(b), inside;
             if (gb < -Skin) inside = b;
@@ -696,7 +697,7 @@ namespace UnityEngine
                     if (g1 < -Skin) { inside = x1; break; }
                     if (g2 < -Skin) { inside = x2; break; }
                     float bound = Math.Min(Math.Min(ga + g1 - (x1 - a), g1 + g2 - (x2 - x1)), g2 + gb - (b - x2)) / 2f;
-                    if (bound >= -Skin || b - a < Math.Max(Skin, 4e-7f * b)) return false;
+                    if (bound >= -Skin || b - a < Accuracy(b)) return false;
                     if (g1 < g2)
                     {
                         (b, gb, x2, g2) = (x2, g2, x1, g1);
@@ -714,7 +715,7 @@ namespace UnityEngine
             if (start <= 0f) return true;
             // Nothing before lo touches; after a miss at m, nothing before m + gap does either.
             float lo = start, hi = inside;
-            while (hi - lo > Math.Max(Skin, 4e-7f * hi))
+            while (hi - lo > Accuracy(hi))
             {
                 float m = (lo + hi) / 2f, gm = Gap(m);
                 if (gm <= 0f) hi = m;
