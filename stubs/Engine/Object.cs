@@ -35,10 +35,10 @@ namespace UnityEngine
                 GameObject copy = Lifecycle.Clone(component.gameObject);
                 return (T)(Object)copy.components[component.gameObject.components.IndexOf(component)];
             }
-            var clone = (T)original.MemberwiseClone();
-            clone.instanceId = ++nextId;
+            // A fresh instance, so that runtime-only ([NonSerialized]) fields start from their defaults.
+            var clone = (T)Activator.CreateInstance(original.GetType(), true);
             clone.name = original.name + "(Clone)";
-            Lifecycle.CopyFields(clone, null, null);
+            Lifecycle.CopyFields(clone, original, null);
             Lifecycle.Send(clone, "Awake");
             Lifecycle.Send(clone, "OnEnable");
             return clone;
