@@ -138,11 +138,9 @@ namespace UnityEngine
         }
 
         // Copies serialized state the way the engine does: arrays and lists are copied, and
-        // references into the copied hierarchy point at the copies. With no source the target's
-        // own values are copied in place.
+        // references into the copied hierarchy point at the copies.
         internal static void CopyFields(object target, object source, Dictionary<Object, Object> map)
         {
-            source = source ?? target;
             if (target is Behaviour b) b.enabled = ((Behaviour)source).enabled;
             for (Type t = target.GetType(); t != typeof(Component) && t != typeof(Behaviour) &&
                  t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
