@@ -61,7 +61,7 @@ namespace MW2Highrise
             // Only ground character cards in the arena scene are filtered; air spawns,
             // non-character cards and other scenes pass straight through.
             if (!card || card.nodeGraphType != MapNodeGroup.GraphType.Ground || !SceneInfo.instance ||
-                SceneInfo.instance.gameObject.scene.name != "mw2highrise")
+                SceneInfo.instance.gameObject.scene.name != Plugin.SceneName)
                 return orig(self, request);
 
             var world = UnityEngine.Object.FindObjectOfType<HighriseWorld>();
@@ -92,7 +92,7 @@ namespace MW2Highrise
                         "Installed NodeGraph nodes/openGates/gateNames shape differs from expected native API.");
 
                 if (world.GroundResult == null || !world.GroundResult.graph ||
-                    RoR2.SceneInfo.instance.GetNodeGraph(MapNodeGroup.GraphType.Ground) != world.GroundResult.graph)
+                    SceneInfo.instance.GetNodeGraph(MapNodeGroup.GraphType.Ground) != world.GroundResult.graph)
                     throw new InvalidOperationException("Highrise ground graph is not the active native graph.");
 
                 NodeGraph graph = world.GroundResult.graph;
@@ -106,8 +106,8 @@ namespace MW2Highrise
                 // Gate 0 must be the unnamed default, and gates 1 and 2 must be the two reserved
                 // names, because the mask writes exactly those indices.
                 if (names == null || names.Count != 3 || names[0] != "" ||
-                    names[1] != "highrise-spawn-selected-sections" ||
-                    names[2] != "highrise-spawn-other-sections")
+                    names[1] != Navigation.SelectedSectionGate ||
+                    names[2] != Navigation.OtherSectionGate)
                     throw new InvalidOperationException("Ground graph lacks the two reserved temporary placement gates.");
 
                 var sections = world.GroundResult.sectionIds;
@@ -150,14 +150,14 @@ namespace MW2Highrise
 
                 // Both the per-node gate bytes and the open-gate flags are backed up before
                 // anything changes, so Restore can return every value exactly.
-                var savedByte = new byte[nodes.Length];
-                for (int i = 0; i < nodes.Length; i++) savedByte[i] = nodes[i].gateIndex;
+                var savedNodeGates = new byte[nodes.Length];
+                for (int i = 0; i < nodes.Length; i++) savedNodeGates[i] = nodes[i].gateIndex;
                 mask = new PlacementMask
                 {
                     nodes = nodes,
                     gates = gates,
                     savedGates = (bool[])gates.Clone(),
-                    savedNodeGates = savedByte
+                    savedNodeGates = savedNodeGates
                 };
                 // Apply masking only after every validation and backup. No exception path can remain masked.
                 gates[0] = true; gates[1] = true; gates[2] = false;
@@ -172,12 +172,12 @@ namespace MW2Highrise
                 for (int i = 0; i < selected.Length; i++) if (selected[i]) selectedList.Add(i.ToString());
                 // The key combines the selected ids and the fallback flag, for example
                 // "0,2/False", so the log only records when the selection changes.
-                string selection = string.Join(",", selectedList.ToArray()) + "/" + fallback;
+                string selection = string.Join(",", selectedList) + "/" + fallback;
                 if (selection != lastSelection)
                 {
                     lastSelection = selection;
                     Plugin.Log.LogInfo("HIGHRISE ground director section filter livingNetworkPlayers=" + living +
-                        " totalSections=" + components + " allowedExactHumanSections=[" + string.Join(",", selectedList.ToArray()) +
+                        " totalSections=" + components + " allowedExactHumanSections=[" + string.Join(",", selectedList) +
                         "] temporaryNativeGates=2 arrivalFallback=" + fallback +
                         " allNodesAssignedToMask=True placementOnly=True restoreNodeGatesAndOpenStatesAfterSpawn=True nativeLinksUnchanged=True");
                 }
@@ -207,7 +207,7 @@ namespace MW2Highrise
             {
                 // Nodes that forbid the Human hull are skipped, so a player never resolves to a
                 // section they could not stand in.
-                if (((int)nodes[i].forbiddenHulls & (int)HullMask.Human) != 0) continue;
+                if ((nodes[i].forbiddenHulls & HullMask.Human) != 0) continue;
                 float d = (nodes[i].position - position).sqrMagnitude;
                 if (d < bestDistance) { bestDistance = d; best = sectionIds[i]; }
             }
