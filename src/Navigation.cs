@@ -21,7 +21,7 @@ namespace MW2Highrise
             internal int links, jumpLinks, excluded, components;
         }
 
-        private static int World => ((int)LayerIndex.world.mask);
+        private static int World => LayerIndex.world.mask;
         internal const string SelectedSectionGate = "highrise-spawn-selected-sections";
         internal const string OtherSectionGate = "highrise-spawn-other-sections";
         /// <summary>
@@ -85,10 +85,10 @@ namespace MW2Highrise
         {
             HullDef h = HullDef.Find(classification);
             feet = NominalFeet(node);
-            float legacyY = node.y - 0.13f;
+            float expectedFloorY = node.y - 0.13f;
             // The floor passed in must lie within 0.04m of the height the node was built for.
             // Otherwise the node belongs to a different surface and has no stance.
-            if (Mathf.Abs(floor.point.y - legacyY) > 0.04f) return false;
+            if (Mathf.Abs(floor.point.y - expectedFloorY) > 0.04f) return false;
 
             for (int step = 1; step <= 12; step++)
             {
@@ -116,7 +116,7 @@ namespace MW2Highrise
                 // floor, so a hull propped on a ledge or lip is not taken as standing on this
                 // node.
                 if (supported.y - floor.point.y > 0.24f + 0.0001f) continue;
-                if (supported.y - legacyY > 0.24f + 0.0001f) continue;
+                if (supported.y - expectedFloorY > 0.24f + 0.0001f) continue;
                 if (!CapsuleClear(supported, classification)) continue;
                 feet = supported;
                 return true;
@@ -241,14 +241,13 @@ namespace MW2Highrise
             // 0.5m columns around every required anchor, then refine only the
             // boundaries of the spawn's strongly connected Human component below.
             var sampledFineColumns = new HashSet<string>();
-            var sources = new List<Vector3>(requiredAnchors);   // initial anchors always refined
             int probes = 0;
             var fineSupport = Plugin.Testing
                 ? new System.Text.StringBuilder("probeX,probeZ,hitX,hitY,hitZ,normalX,normalY,normalZ,slopeEligible,collider\n")
                 : null;
             // A 5×5 block of 0.5m columns (±1m) around each anchor, searched ±1.5m vertically,
             // fills gaps the coarse grid leaves next to required spots.
-            foreach (Vector3 anchor in sources)
+            foreach (Vector3 anchor in requiredAnchors)
                 for (int ix = -2; ix <= 2; ix++)
                     for (int iz = -2; iz <= 2; iz++) ProbeFineColumn(
                         anchor.x + ix * 0.5f, anchor.z + iz * 0.5f,
@@ -383,7 +382,7 @@ namespace MW2Highrise
                 // teleporter anchor (25 = 5²), has 3.5m of floor around it and a supported Golem
                 // stance. safe counts nodes, not teleporters.
                 foreach (float[] t in layout.teleporters)
-                    if (((int)forbidden[i] & (int)HullMask.Human) == 0 &&
+                    if ((forbidden[i] & HullMask.Human) == 0 &&
                         (p - HighriseLayout.V(t)).sqrMagnitude < 25f &&
                         Wide(p, 3.5f) && GroundClear(p, HullClassification.Golem))
                     { flags[i] |= NodeFlags.TeleporterOK; safe++; break; }
@@ -472,7 +471,7 @@ namespace MW2Highrise
             // allowed jump (4.5m across, 1.5m up), so a jump partner is always in a neighbouring
             // cell. Air cells equal the link range.
             float cell = air ? range : Mathf.Max(range, Mathf.Sqrt(22.5f));
-            var point = new bool[ps.Count];
+            var jumpEnd = new bool[ps.Count];
             var feet = new Vector3[ps.Count, 3];
             var walkPossible = new bool[ps.Count, 3];
             for (int i = 0; i < ps.Count; i++)
@@ -492,9 +491,9 @@ namespace MW2Highrise
                     else walkPossible[i, hh] = GroundStance(ps[i], (HullClassification)hh, out nodeFeet);
                     feet[i, hh] = nodeFeet;
                 }
-                // point marks nodes where Human has a supported stance and the floor ray also
+                // jumpEnd marks nodes where Human has a supported stance and the floor ray also
                 // hits. Only such nodes may start or end a jump.
-                if (!air) point[i] = walkPossible[i, 0] && Floor(ps[i]);
+                if (!air) jumpEnd[i] = walkPossible[i, 0] && Floor(ps[i]);
             }
 
             for (int i = 0; i < ps.Count; i++)
@@ -536,18 +535,18 @@ namespace MW2Highrise
                                         // stance at either end, gets no walk bit for this pair.
                                         if ((((int)forbidden[i] | (int)forbidden[j]) & (1 << hh)) != 0) continue;
                                         if (!walkPossible[i, hh] || !walkPossible[j, hh]) continue;
-                                        var class_ = HullDef.Find((HullClassification)hh);
+                                        var hull = HullDef.Find((HullClassification)hh);
                                         // The capsule is swept from the node's real feet, not the
                                         // nominal feet, so the sweep starts from the stance that
                                         // GroundStance actually found.
-                                        Vector3 from = feet[i, hh] + Vector3.up * class_.radius;
-                                        Vector3 to = feet[i, hh] + Vector3.up * (class_.height - class_.radius);
+                                        Vector3 from = feet[i, hh] + Vector3.up * hull.radius;
+                                        Vector3 to = feet[i, hh] + Vector3.up * (hull.height - hull.radius);
                                         Vector3 motion = feet[j, hh] - feet[i, hh];
                                         float motionDistance = motion.magnitude;
                                         // Air sweeps use a 0.92 radius margin so a capsule resting
                                         // against geometry at a node does not immediately count as
                                         // a hit.
-                                        float clearanceRadius = class_.radius * (air ? 0.92f : 1f);
+                                        float clearanceRadius = hull.radius * (air ? 0.92f : 1f);
                                         // Two nodes whose feet coincide give zero motion and get
                                         // no bit, since a direction cannot be formed.
                                         if (motionDistance > 0.0001f &&
@@ -563,10 +562,10 @@ namespace MW2Highrise
                                 // Jumps are only tried where Human cannot walk the pair, both ends
                                 // have Human stance on floor, and neither end forbids Human. Jump
                                 // bits are therefore only ever added for Human.
-                                if (!air && (mask & ((int)HullMask.Human)) == 0 &&
+                                if (!air && (mask & (int)HullMask.Human) == 0 &&
                                     horizontal >= 0.1f && horizontal <= 4.5f && Mathf.Abs(delta.y) <= 1.5f &&
-                                    point[i] && point[j] &&
-                                    (((int)forbidden[i] | (int)forbidden[j]) & (int)HullMask.Human) == 0)
+                                    jumpEnd[i] && jumpEnd[j] &&
+                                    ((forbidden[i] | forbidden[j]) & HullMask.Human) == 0)
                                 {
                                     // Human jumps are directed; each direction is checked on its own arc.
                                     if (JumpClear(feet[i, 0], feet[j, 0])) { forwardMask |= (int)HullMask.Human; forwardJump = (int)HullMask.Human; }
@@ -646,8 +645,8 @@ namespace MW2Highrise
             Vector3 offBottom = Vector3.up * human.radius, offTop = Vector3.up * (human.height - human.radius);
             // Upper bound on vertical speed over the flight: the larger of launch speed and
             // landing speed. It sizes the subsample count below.
-            float radialVelocity = Mathf.Max(Mathf.Abs(vy), Mathf.Abs(vy - 30f * time));
-            float speed = Mathf.Sqrt(vx * vx + radialVelocity * radialVelocity);
+            float verticalSpeed = Mathf.Max(Mathf.Abs(vy), Mathf.Abs(vy - 30f * time));
+            float speed = Mathf.Sqrt(vx * vx + verticalSpeed * verticalSpeed);
             // The exact arc has no frame-rate dependence. The minimum is an
             // adaptive step over that exact path, not an off-axis envelope.
             int subsamples = Mathf.Max(2, Mathf.CeilToInt(time * speed / 0.15f));
@@ -711,7 +710,7 @@ namespace MW2Highrise
                     if (l.nodeIndexB.nodeIndex >= 0 && l.nodeIndexB.nodeIndex < adjacent.Length)
                         allowed |= (HullMask)l.hullMask;
                 // A node with no outgoing links for a hull must forbid that hull.
-                forbidden[i] |= (HullMask)(((int)HullMask.Human | (int)HullMask.Golem | (int)HullMask.BeetleQueen) & ~(int)allowed);
+                forbidden[i] |= (HullMask.Human | HullMask.Golem | HullMask.BeetleQueen) & ~allowed;
             }
         }
 
@@ -743,7 +742,7 @@ namespace MW2Highrise
             float best = float.PositiveInfinity;
             for (int i = 0; i < ps.Count; i++)
             {
-                if (((int)forbidden[i] & (int)HullMask.Human) != 0) continue;
+                if ((forbidden[i] & HullMask.Human) != 0) continue;
                 float d = (ps[i] - floorPoint).sqrMagnitude;
                 if (d < best)
                 {
