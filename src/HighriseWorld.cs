@@ -58,7 +58,7 @@ namespace MW2Highrise {
             return !Physics.Linecast(origin, target + Vector3.up * 1.5f, LayerIndex.world.mask);
         }
         bool ApprovedChampion(SpawnCard spawn) {
-            return spawn is CharacterSpawnCard && BossCards.Contains((CharacterSpawnCard)spawn);
+            return spawn is CharacterSpawnCard card && BossCards.Contains(card);
         }
         static DirectorCard FindNativeBoss(DccsPool source, string spawnName) {
             foreach (DccsPool.Category category in source.poolCategories) {
@@ -81,7 +81,7 @@ namespace MW2Highrise {
             return null;
         }
         void ValidateGroundBosses(DccsPool source, CharacterSpawnCard vagrant) {
-            BodyPlacementHelper.Result transform = default(BodyPlacementHelper.Result);
+            BodyPlacementHelper.Result spawnTransform = default(BodyPlacementHelper.Result);
             BossCards.Add(vagrant);
             var shapes = new List<BossShape>();
             // The order decides shapes[0], which is the body whose movement hull is checked.
@@ -126,11 +126,11 @@ namespace MW2Highrise {
                     Vector3 position = nodes[i].position;
                     var placement = new BodyPlacementHelper {
                         body = shape.body, spawnPointPosition = position, spawnPointRotation = Quaternion.identity
-                    }; placement.GetSpawnTransformation(ref transform);
-                    shape.roots[i] = transform.bodyPosition;
+                    }; placement.GetSpawnTransformation(ref spawnTransform);
+                    shape.roots[i] = spawnTransform.bodyPosition;
                     // The lift of .02 m keeps the capsule from touching the floor it stands on.
-                    Vector3 c = transform.bodyPosition + transform.bodyRotation * shape.center + Vector3.up * .02f;
-                    Vector3 axis = transform.bodyRotation * Vector3.up;
+                    Vector3 c = spawnTransform.bodyPosition + spawnTransform.bodyRotation * shape.center + Vector3.up * .02f;
+                    Vector3 axis = spawnTransform.bodyRotation * Vector3.up;
                     float sphereRadius = HullDef.Find(shape.card.hullSize).radius * .7f;
                     bool clear = Util.IsPositionWithinMapBounds(position) &&
                         !Physics.CheckCapsule(c - axis * shape.halfSegment, c + axis * shape.halfSegment,
@@ -153,15 +153,14 @@ namespace MW2Highrise {
                 // in the way.
                 bool candidate = eligible[fromIndex] && eligible[toIndex];
                 if (candidate) foreach (BossShape shape in shapes) {
-                    BossShape current = shape;
-                    Vector3 movement = current.roots[toIndex] - current.roots[fromIndex];
+                    Vector3 movement = shape.roots[toIndex] - shape.roots[fromIndex];
                     float distance = movement.magnitude;
                     // If two roots sit on top of each other there is no direction to sweep along,
                     // so this shape does not judge the link.
                     if (distance < .0001f) continue;
-                    Vector3 foot = current.roots[fromIndex] + current.center + Vector3.up * .02f;
-                    if (Physics.CapsuleCast(foot - Vector3.up * current.halfSegment,
-                            foot + Vector3.up * current.halfSegment, current.radius, movement / distance,
+                    Vector3 foot = shape.roots[fromIndex] + shape.center + Vector3.up * .02f;
+                    if (Physics.CapsuleCast(foot - Vector3.up * shape.halfSegment,
+                            foot + Vector3.up * shape.halfSegment, shape.radius, movement / distance,
                             distance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) { candidate = false; break; }
                 }
                 if (candidate) continue;
@@ -209,7 +208,7 @@ namespace MW2Highrise {
             // This must run after the node set is final, since teleporter support counts only
             // nodes still in the eligible array.
             FilterTeleportersForGroundBosses(nodes, eligible, shapes);
-            Plugin.Log.LogInfo("HIGHRISE boss roster=[" + string.Join(",", BossCards.ConvertAll(c => c.name).ToArray()) +
+            Plugin.Log.LogInfo("HIGHRISE boss roster=[" + string.Join(",", BossCards.ConvertAll(c => c.name)) +
                 "] sharedGroundBossNodes=" + connected + " nativeCapsuleFilteredLargeHullLinks=" + failedLinks +
                 " nativeBodiesAndAIUnchanged=True sharedGamePoolsUnchanged=True");
         }
@@ -219,7 +218,7 @@ namespace MW2Highrise {
             var candidate = new bool[nodes.Length];
             var roots = new Vector3[nodes.Length];
             int eligible = 0, retained = 0, filtered = 0;
-            BodyPlacementHelper.Result transform = default(BodyPlacementHelper.Result);
+            BodyPlacementHelper.Result spawnTransform = default(BodyPlacementHelper.Result);
             for (int i = 0; i < nodes.Length; i++) {
                 // Nodes that already forbid the movement hull are skipped, and their candidate
                 // value stays false.
@@ -227,9 +226,9 @@ namespace MW2Highrise {
                 eligible++;
                 var placement = new BodyPlacementHelper {
                     body = shape.body, spawnPointPosition = nodes[i].position, spawnPointRotation = Quaternion.identity
-                }; placement.GetSpawnTransformation(ref transform);
-                roots[i] = transform.bodyPosition;
-                Vector3 c = transform.bodyPosition + transform.bodyRotation * shape.center + Vector3.up * .02f;
+                }; placement.GetSpawnTransformation(ref spawnTransform);
+                roots[i] = spawnTransform.bodyPosition;
+                Vector3 c = spawnTransform.bodyPosition + spawnTransform.bodyRotation * shape.center + Vector3.up * .02f;
                 candidate[i] = !Physics.CheckCapsule(c - Vector3.up * shape.halfSegment,
                     c + Vector3.up * shape.halfSegment, shape.radius, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
             }
@@ -290,21 +289,21 @@ namespace MW2Highrise {
         }
         void FilterTeleportersForGroundBosses(NodeGraph.Node[] nodes,
             bool[] allowed, List<BossShape> shapes) {
-            int original = 0, retained = 0; var rows = new System.Text.StringBuilder("teleporterNode,x,y,z,sameSectionBossNodes25to40m,retained\n");
+            int original = 0, retained = 0; var rows = new StringBuilder("teleporterNode,x,y,z,sameSectionBossNodes25to40m,retained\n");
             for (int t = 0; t < nodes.Length; t++) {
                 if ((nodes[t].flags & NodeFlags.TeleporterOK) == 0) continue; original++;
                 int support = 0;
                 for (int n = 0; n < nodes.Length; n++) {
                     if (!allowed[n] || GroundResult.sectionIds[n] != GroundResult.sectionIds[t]) continue;
                     Vector3 delta = nodes[n].position - nodes[t].position;
-                    float dist = delta.sqrMagnitude;
+                    float sqr = delta.sqrMagnitude;
                     // 625 and 1600 are squared distances, so this keeps boss nodes 25 to 40 m from
                     // the teleporter. .70710677 is cos 45°, so a node higher than 45° above the
                     // horizontal is skipped; at 30 m the node may rise at most about 21.2 m.
-                    if (dist < 625 || dist > 1600 || delta.y > Mathf.Sqrt(dist) * .70710677f) continue;
-                    bool reciprocal = true;
-                    foreach (BossShape shape in shapes) if (!BossCombatLine(shape, n, nodes[t].position)) { reciprocal = false; break; }
-                    if (reciprocal) support++;
+                    if (sqr < 625 || sqr > 1600 || delta.y > Mathf.Sqrt(sqr) * .70710677f) continue;
+                    bool linesClear = true;
+                    foreach (BossShape shape in shapes) if (!BossCombatLine(shape, n, nodes[t].position)) { linesClear = false; break; }
+                    if (linesClear) support++;
                 }
                 if (support > 0) retained++;
                 else { nodes[t].flags &= ~NodeFlags.TeleporterOK; GroundResult.flags[t] &= ~NodeFlags.TeleporterOK; }
@@ -412,7 +411,7 @@ namespace MW2Highrise {
         }
         void ConfigureLighting() {
             // Headless runs have no renderer, so lighting is left as it is.
-            if (SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return;
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
             Vector3 source = HighriseLayout.V(Layout.sourceSunDirection);
             Vector3 sky = HighriseLayout.V(Layout.sourceSkyColor), sun = HighriseLayout.V(Layout.sourceSunColor);
             if (source.sqrMagnitude < .001f || !FiniteNonnegative(Layout.sourceSkyIntensity) ||
@@ -537,25 +536,25 @@ namespace MW2Highrise {
             Child("DirectorCore").AddComponent<DirectorCore>();
             // The directors start inactive. The coroutine turns them on one frame after Stage and
             // its sceneDef exist.
-            GameObject local = Child("Native directors"); local.SetActive(false);
-            var stageDirector = local.AddComponent<SceneDirector>();
+            GameObject directors = Child("Native directors"); directors.SetActive(false);
+            var stageDirector = directors.AddComponent<SceneDirector>();
             stageDirector.usePlacedSpawnPoints = true;
             stageDirector.teleporterSpawnCard = Native.Load<SpawnCard>("RoR2/Base/Teleporters/iscTeleporter.asset");
             stageDirector.lumerianEgg = new DirectorCard { spawnCard = Native.Load<InteractableSpawnCard>(
                 "RoR2/CU8/LemurianEgg/iscLemurianEgg.asset"), selectionWeight = 1 };
             stageDirector.expRewardCoefficient = .2f;
             stageDirector.eliteBias = 1; stageDirector.spawnDistanceMultiplier = 1;
-            var slow = local.AddComponent<CombatDirector>();
+            var slow = directors.AddComponent<CombatDirector>();
             slow.customName = "Highrise slow waves"; slow.creditMultiplier = .75f;
             slow.moneyWaveIntervals = new[] { new RangeFloat { min = 4, max = 6 } };
             slow.minSeriesSpawnInterval = .5f; slow.maxSeriesSpawnInterval = 2;
             slow.minRerollSpawnInterval = 22; slow.maxRerollSpawnInterval = 30; slow.skipSpawnIfTooCheap = true;
-            var fast = local.AddComponent<CombatDirector>();
+            var fast = directors.AddComponent<CombatDirector>();
             fast.customName = "Highrise fast waves"; fast.creditMultiplier = .75f;
             fast.moneyWaveIntervals = new[] { new RangeFloat { min = 2, max = 4 } };
             fast.minSeriesSpawnInterval = .1f; fast.maxSeriesSpawnInterval = 1;
             fast.minRerollSpawnInterval = 2; fast.maxRerollSpawnInterval = 4;
-            StartCoroutine(EnableDirectors(local));
+            StartCoroutine(EnableDirectors(directors));
         }
         DccsPool CloneMonsterPool(DccsPool source) {
             if (!source || source.poolCategories == null) throw new Exception("Native Highrise monster pool is unavailable.");
@@ -565,8 +564,8 @@ namespace MW2Highrise {
             if (audit.vagrant == null) throw new Exception("The native Highrise source pool has no AIR Vagrant champion card.");
             // The vagrant is checked first, so the ground-boss step can add it to BossCards, and
             // ApprovedChampion then keeps it in the copied selections.
-            ValidateVagrantAirNodes((audit.vagrant.GetSpawnCard()) as CharacterSpawnCard);
-            ValidateGroundBosses(source, (audit.vagrant.GetSpawnCard()) as CharacterSpawnCard);
+            ValidateVagrantAirNodes(audit.vagrant.GetSpawnCard() as CharacterSpawnCard);
+            ValidateGroundBosses(source, audit.vagrant.GetSpawnCard() as CharacterSpawnCard);
             // A source selection shared by several entries is copied only once, and entries with
             // nothing left map to null.
             var selections = new Dictionary<DirectorCardCategorySelection, DirectorCardCategorySelection>();
@@ -596,8 +595,8 @@ namespace MW2Highrise {
         // Additional DirectorCard fields must be preserved without assuming their field names.
         static DirectorCard CopyDirectorCard(DirectorCard original) {
             var copy = new DirectorCard();
-            FieldInfo[] fields = typeof(DirectorCard).GetFields(BindingFlags.Instance | BindingFlags.Public);
-            for (int i = 0; i < fields.Length; i++) { FieldInfo field = fields[i]; field.SetValue(copy, field.GetValue(original)); }
+            foreach (FieldInfo field in typeof(DirectorCard).GetFields(BindingFlags.Instance | BindingFlags.Public))
+                field.SetValue(copy, field.GetValue(original));
             return copy;
         }
         static CharacterBody NativeMonsterBody(SpawnCard spawn) {
@@ -647,7 +646,7 @@ namespace MW2Highrise {
             int eligible = 0, retained = 0, outside = 0, blocked = 0;
             int[] coverage = new int[Layout.teleporters.Length]; var allowed = new bool[nodes.Length];
             var clearNodes = new bool[nodes.Length]; var bodyPositions = new Vector3[nodes.Length]; var reasons = new string[nodes.Length];
-            BodyPlacementHelper.Result transform = default(BodyPlacementHelper.Result);
+            BodyPlacementHelper.Result spawnTransform = default(BodyPlacementHelper.Result);
             for (int i = 0; i < nodes.Length; i++) {
                 // Nodes excluded by hull or flags are left as they are and are not listed in the
                 // report.
@@ -658,10 +657,10 @@ namespace MW2Highrise {
                 if (!Util.IsPositionWithinMapBounds(position)) { outside++; reason = "native map bounds"; }
                 else {
                     var placement = new BodyPlacementHelper { body = body, spawnPointPosition = position, spawnPointRotation = Quaternion.identity };
-                    placement.GetSpawnTransformation(ref transform);
-                    bodyPosition = transform.bodyPosition;
-                    Vector3 c = transform.bodyPosition + transform.bodyRotation * centerOffset + Vector3.up * .02f;
-                    Vector3 axis = transform.bodyRotation * Vector3.up;
+                    placement.GetSpawnTransformation(ref spawnTransform);
+                    bodyPosition = spawnTransform.bodyPosition;
+                    Vector3 c = spawnTransform.bodyPosition + spawnTransform.bodyRotation * centerOffset + Vector3.up * .02f;
+                    Vector3 axis = spawnTransform.bodyRotation * Vector3.up;
                     bool full = !Physics.CheckCapsule(c - axis * halfSegment, c + axis * halfSegment, radius,
                         LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
                     float sphereRadius = HullDef.Find(spawn.hullSize).radius * 0.7f;
@@ -686,10 +685,10 @@ namespace MW2Highrise {
             for (int l = 0; l < links.Length; l++) if ((links[l].hullMask & (int)hull) != 0 &&
                     ((nodes[links[l].nodeIndexA.nodeIndex].forbiddenHulls | nodes[links[l].nodeIndexB.nodeIndex].forbiddenHulls) & hull) != 0)
                 { links[l].hullMask &= ~(int)hull; links[l].jumpHullMask &= ~(int)hull; filteredLinks++; }
-            var linkedFoot = new bool[nodes.Length];
-            foreach (NodeGraph.Link link in links) if ((link.hullMask & (int)hull) != 0) linkedFoot[link.nodeIndexA.nodeIndex] = true;
+            var linked = new bool[nodes.Length];
+            foreach (NodeGraph.Link link in links) if ((link.hullMask & (int)hull) != 0) linked[link.nodeIndexA.nodeIndex] = true;
             int isolated = 0;
-            for (int i = 0; i < nodes.Length; i++) if ((nodes[i].forbiddenHulls & hull) == 0 && !linkedFoot[i])
+            for (int i = 0; i < nodes.Length; i++) if ((nodes[i].forbiddenHulls & hull) == 0 && !linked[i])
             { nodes[i].forbiddenHulls |= hull; AirResult.forbidden[i] |= hull; isolated++; }
             for (int l = 0; l < links.Length; l++) if ((links[l].hullMask & (int)hull) != 0 &&
                     ((nodes[links[l].nodeIndexA.nodeIndex].forbiddenHulls | nodes[links[l].nodeIndexB.nodeIndex].forbiddenHulls) & hull) != 0)
@@ -719,7 +718,7 @@ namespace MW2Highrise {
                 " capsuleCenter=" + capsule.center + " eligibleNodes=" + eligible + " retainedBossNodes=" + retained +
                 " filteredNodes=" + (eligible - retained) + " bodyOrNativeSphereBlocked=" + blocked + " outsideNativeBounds=" + outside +
                 " isolatedAfterFiltering=" + isolated + " filteredLargeHullLinks=" + filteredLinks +
-                " staticUnscaledBossRange25to40mPerTPCandidate=[" + string.Join(",", Array.ConvertAll(coverage, value => value.ToString())) +
+                " staticUnscaledBossRange25to40mPerTPCandidate=[" + string.Join(",", coverage) +
                 "] nativeCardAndBodyUnchanged=True nativeEncounterTestStillRequired=True");
             if (Plugin.Testing) File.WriteAllText(Path.Combine(Plugin.Folder, "highrise-native-vagrant-node-fit.csv"), rows.ToString());
             if (retained == 0) throw new Exception("No native Vagrant boss-eligible AIR nodes fit its actual installed body collider.");
@@ -929,7 +928,7 @@ namespace MW2Highrise {
             return ok;
         }
 
-        internal void CaptureViews(RoR2.CharacterBody player) {
+        internal void CaptureViews(CharacterBody player) {
             if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) {
                 Plugin.Log.LogInfo("HIGHRISE TEST graphics capture skipped=headless");
                 return;
@@ -1028,7 +1027,7 @@ namespace MW2Highrise {
             }
         }
 
-        static Vector3 ChooseActorCamera(RoR2.CharacterBody player, Vector3 target) {
+        static Vector3 ChooseActorCamera(CharacterBody player, Vector3 target) {
             Vector3 fallback = target + new Vector3(-4f, 2.4f, -4.5f);
             // Search starts behind and to the side of the target, at about 9 m back and 7 m
             // across. It tries 8 angles 45° apart at radii of 9, 7.5 and 6 m, all 2.4 m up.
