@@ -50,7 +50,7 @@ namespace MW2Highrise
                     // from 0.1 above down to 0.28 below. Only colliders from the source geometry
                     // count.
                     foreach (var hit in Physics.RaycastAll(sample + Vector3.up * .1f, Vector3.down, .38f,
-                                 RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                                 LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                         if (sourceColliders.Contains(hit.collider) && hit.distance < bestDistance)
                         { best = hit; bestDistance = hit.distance; }
                     if (bestDistance == float.PositiveInfinity)
@@ -79,14 +79,14 @@ namespace MW2Highrise
                     // 0.02 off the ramp.
                     var hits = Physics.OverlapCapsule(foot + Vector3.up * (FootSkin + Radius), foot +
                                                      Vector3.up * (FootSkin + Radius + Height - Radius * 2), Radius,
-                        RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
+                        LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
                     foreach (var hit in hits)
                         if (sourceColliders.Contains(hit)) { Reject($"full Human capsule blocked at {foot} collider={hit.name} bounds={hit.bounds} radius={Radius} height={Height} footSkin={FootSkin}"); return false; }
                     ++clear;
                 }
             }
             var created = new GameObject(Name);
-            created.layer = RoR2.LayerIndex.world.intVal;
+            created.layer = LayerIndex.world.intVal;
             created.transform.SetParent(systems, false);
             // The quad spans the inset width, 6.5024 - 2*0.1 = 6.3024, and its corners are
             // converted into the parent's local space.
