@@ -257,8 +257,8 @@ namespace MW2Highrise
             var summons = new List<BossTestSummon>();
             CharacterMaster spawnedMaster = null;
             CharacterBody body = null;
-            System.Action<GenericSkill> broodCallback = null;
-            System.Action<SpawnCard.SpawnResult> spawnCallback = null;
+            Action<GenericSkill> skillCallback = null;
+            Action<SpawnCard.SpawnResult> spawnCallback = null;
             On.RoR2.HealthComponent.hook_TakeDamage damageHook = null;
             On.RoR2.Projectile.ProjectileManager.hook_FireProjectile_FireProjectileInfo projectileHook = null;
             Vector3 nativePosition = Vector3.zero;
@@ -271,17 +271,15 @@ namespace MW2Highrise
             int attemptedHits = 0;
             int nativeProjectiles = 0;
             RoR2.CharacterAI.BaseAI[] ais = null;
-            System.Collections.Generic.HashSet<string> broodSkills =
-                new System.Collections.Generic.HashSet<string>();
-            System.Collections.Generic.HashSet<string> projectileNames =
-                new System.Collections.Generic.HashSet<string>();
+            HashSet<string> bossSkills = new HashSet<string>();
+            HashSet<string> projectileNames = new HashSet<string>();
             // Runs in the finally block, so it must cope with any subset of the hooks never having
             // been attached. Each unsubscribe checks that its delegate was assigned, and new
             // monster masters are removed so the next card starts with an empty field.
-            System.Action cleanup = () =>
+            Action cleanup = () =>
             {
-                if (body && broodCallback != null)
-                    body.onSkillActivatedServer -= broodCallback;
+                if (body && skillCallback != null)
+                    body.onSkillActivatedServer -= skillCallback;
                 if (spawnCallback != null)
                     SpawnCard.onSpawnedServerGlobal -= spawnCallback;
                 foreach (BossTestSummon observed in summons)
@@ -433,22 +431,22 @@ namespace MW2Highrise
                         }
                     }
                 }
-                // Despite the variable name, this is the full 3D distance from the teleporter.
+                // This is the full 3D distance from the teleporter.
                 // 0.70710677 is sin 45°, so a rise of up to 0.707 times that distance is allowed.
                 // For example, 30 m away allows a rise of about 21.2 m.
                 Vector3 fromTp = nativePosition - tp.transform.position;
-                float horizontalDistance = fromTp.magnitude;
+                float distanceFromTp = fromTp.magnitude;
                 bool sectionMatchesTarget =
                     card.nodeGraphType != RoR2.Navigation.MapNodeGroup.GraphType.Ground
                     || (node >= 0 && world.GroundResult.sectionIds[node] == section);
                 bool directorAccepted = node >= 0 && nodeError < 0.0001f
                     && world.BossNodeAllowed(card, node)
                     && sectionMatchesTarget
-                    && horizontalDistance >= 24.999f
-                    && horizontalDistance <= 40.001f
-                    && fromTp.y <= horizontalDistance * 0.70710677f + 0.001f;
+                    && distanceFromTp >= 24.999f
+                    && distanceFromTp <= 40.001f
+                    && fromTp.y <= distanceFromTp * 0.70710677f + 0.001f;
                 Check("native boss roster director node " + cardName, directorAccepted,
-                    "node=" + node + " nodeErrorSquared=" + nodeError + " range=" + horizontalDistance
+                    "node=" + node + " nodeErrorSquared=" + nodeError + " range=" + distanceFromTp
                     + " TPSection=" + section + " occupiedSection=" + sectionMatchesTarget
                     + " graph=" + card.nodeGraphType);
 
@@ -459,17 +457,17 @@ namespace MW2Highrise
                 ais = spawnedMaster.GetComponents<RoR2.CharacterAI.BaseAI>();
                 bool playerTargeted = false, lineOfSight = false;
                 string finalDriver = "none";
-                var reposStates = new HashSet<string>();
+                var bossStates = new HashSet<string>();
 
                 // Native BaseAI runs untouched. A success requires a real
                 // attempted hit, a native projectile at the player, a native
                 // combat skill in an attack state, or an attacking summon.
-                broodCallback = skill =>
+                skillCallback = skill =>
                 {
                     skillCount++;
                     if (skill && skill.skillDef)
                     {
-                        broodSkills.Add(skill.skillDef.skillName);
+                        bossSkills.Add(skill.skillDef.skillName);
                         if (queen && skill.skillDef.skillName ==
                             "SummonEggs") summonSkill = true;
                     }
@@ -482,7 +480,7 @@ namespace MW2Highrise
                             nativeCombatSkill = true;
                     }
                 };
-                body.onSkillActivatedServer += broodCallback;
+                body.onSkillActivatedServer += skillCallback;
 
                 // Summons count only when the boss body itself is the
                 // native summoner.
@@ -620,7 +618,7 @@ namespace MW2Highrise
                 float watchDeadline = Time.realtimeSinceStartup + watchSeconds;
                 // If the boss has not attacked after ten seconds, re-place
                 // the player once at a fresh clear point.
-                float postChildTargetPollDeadline = Time.realtimeSinceStartup + 10f;
+                float replacementDeadline = Time.realtimeSinceStartup + 10f;
                 // The loop ends early once a target and an attack have both been seen, or ends
                 // when the boss dies, the player is lost, or the deadline passes.
                 while (body && body.healthComponent
@@ -640,7 +638,7 @@ namespace MW2Highrise
                     {
                         if (!machine || machine.state == null) continue;
                         string stateName = machine.state.GetType().FullName;
-                        reposStates.Add(stateName);
+                        bossStates.Add(stateName);
                         // Fire-state names are compared by full type name. A combat skill counts
                         // only when it coincides with one of these attack states.
                         if (stateName.StartsWith(
@@ -663,11 +661,11 @@ namespace MW2Highrise
                         && BossTestSummonsAttacked(summons);
                     if (playerTargeted && (combatAttack || queenSummon))
                         break;
-                    if (Time.realtimeSinceStartup >= postChildTargetPollDeadline)
+                    if (Time.realtimeSinceStartup >= replacementDeadline)
                     {
                         // Setting the deadline to infinity makes this re-placement happen at most
                         // once per specimen.
-                        postChildTargetPollDeadline = float.PositiveInfinity;
+                        replacementDeadline = float.PositiveInfinity;
                         if (BossTestPlayerPoint(world, player, section,
                             tp.transform.position, body, out Vector3 waitedPoint))
                         {
@@ -696,9 +694,9 @@ namespace MW2Highrise
                         + observed.attackState + " attemptedHits="
                         + observed.hits + " projectiles="
                         + observed.projectiles + " skills=["
-                        + string.Join(",", new List<string>(observed.skills).ToArray())
+                        + string.Join(",", observed.skills)
                         + "] states=["
-                        + string.Join(",", new List<string>(observed.states).ToArray())
+                        + string.Join(",", observed.states)
                         + "] nativeSummonerProvenance=True");
                 Check("native boss roster targets player " + cardName, playerTargeted,
                     "nativeAI=" + ais.Length + " target=" + playerTargeted
@@ -717,11 +715,11 @@ namespace MW2Highrise
                     + " nativeSummons=" + summons.Count
                     + " verifiedSummonedAttack=" + summonDamaged
                     + " projectilePrefabs=["
-                    + string.Join(",", new List<string>(projectileNames).ToArray())
+                    + string.Join(",", projectileNames)
                     + "] skills=["
-                    + string.Join(",", new List<string>(broodSkills).ToArray())
+                    + string.Join(",", bossSkills)
                     + "] states=["
-                    + string.Join(",", new List<string>(reposStates).ToArray())
+                    + string.Join(",", bossStates)
                     + "] bossRelocated=False nativeAIUnchanged=True");
             }
             finally
@@ -886,7 +884,7 @@ namespace MW2Highrise
             // Prefer the cached Human nodes of the teleporter's section, then
             // a bounded ring of real floor probes around the teleporter.
             const float maximumTPDistanceSquared = 20f * 20f;
-            const float preferredDistanceError = 4f;
+            const float firstRingRadius = 4f;
             point = Vector3.zero;
             Vector3 bestPoint = Vector3.zero;
             float bestScore = float.PositiveInfinity;
@@ -954,7 +952,7 @@ namespace MW2Highrise
 
             // The ring probes cover radii of 4, 6, … 20 m, with 24 directions 15° apart, so any
             // floor found stays inside the 20 m limit.
-            for (float radius = preferredDistanceError;
+            for (float radius = firstRingRadius;
                 radius <= 20f; radius += 2f)
             {
                 for (int index = 0; index < 24; index++)
@@ -1048,8 +1046,7 @@ namespace MW2Highrise
             string[] scenes = bundle.GetAllScenePaths();
             for (int index = 0; index < scenes.Length; index++)
             {
-                string path = scenes[index];
-                if (Path.GetFileNameWithoutExtension(path) == SceneName) found = true;
+                if (Path.GetFileNameWithoutExtension(scenes[index]) == SceneName) found = true;
             }
             if (!found) throw new Exception("highrise.scene must contain a scene named " + SceneName);
 
@@ -1215,9 +1212,7 @@ namespace MW2Highrise
         {
             int count = 0;
             if (!collection) return count;
-            HG.ReadOnlyArray<SceneCollection.SceneEntry> entries =
-                collection.sceneEntries;
-            foreach (SceneCollection.SceneEntry entry in entries)
+            foreach (SceneCollection.SceneEntry entry in collection.sceneEntries)
                 if (entry.sceneDef == Definition) count++;
             return count;
         }
@@ -1303,7 +1298,7 @@ namespace MW2Highrise
                 new Vector3(3.2512f, 71.8312f, 180f));
             // When the layout scale makes 0.1016 source units longer than 0.3 m, the exit routes
             // also press jump. Otherwise they are walked without a jump.
-            bool nativeMoveSpeed = world.Layout.worldScale * 0.1016f > 0.3f;
+            bool exitJump = world.Layout.worldScale * 0.1016f > 0.3f;
 
             try
             {
@@ -1314,13 +1309,13 @@ namespace MW2Highrise
                     spawnPoint, 5f, true, false);
                 yield return TestSurvivorRoute(world, player, input, records,
                     "west window exit", window0, window0Return,
-                    spawnPoint, 5f, nativeMoveSpeed, false);
+                    spawnPoint, 5f, exitJump, false);
                 yield return TestSurvivorRoute(world, player, input, records,
                     "east window enter", window1Sill, window1,
                     windowCarrier, 5f, true, false);
                 yield return TestSurvivorRoute(world, player, input, records,
                     "east window exit", window1, window1Return,
-                    windowCarrier, 5f, nativeMoveSpeed, false);
+                    windowCarrier, 5f, exitJump, false);
                 yield return TestSurvivorRoute(world, player, input, records,
                     "lower stairs", stairBottom, stairTop,
                     null, 8f, false, true);
@@ -1368,7 +1363,7 @@ namespace MW2Highrise
         /// m across and 0.5 m in height.
         /// </summary>
         private IEnumerator TestSurvivorRoute(HighriseWorld world,
-            CharacterBody player, HighriseTestInput guard,
+            CharacterBody player, HighriseTestInput input,
             List<SurvivorRouteEvidence> records, string route,
             Vector3 requestedStart, Vector3 target,
             Vector3? windowFace, float deadline,
@@ -1384,10 +1379,10 @@ namespace MW2Highrise
                 deadline = deadline
             };
             records.Add(record);
-            guard.driveVector = Vector3.zero;
-            guard.wantsJump = false;
+            input.driveVector = Vector3.zero;
+            input.wantsJump = false;
             Inventory verificationInventory = null;
-            bool unpairedFeather = false;
+            bool featherGiven = false;
 
             try
             {
@@ -1454,7 +1449,7 @@ namespace MW2Highrise
                         yield break;
                     }
                     verificationInventory.GiveItem(RoR2Content.Items.Feather, 1);
-                    unpairedFeather = true;
+                    featherGiven = true;
                     record.nativeFeatherWitness = true;
                     player.RecalculateStats();
                     Log.LogInfo("HIGHRISE route requires extra mobility route="
@@ -1501,7 +1496,7 @@ namespace MW2Highrise
 
                     Vector3 desired = target - foot;
                     desired.y = 0f;
-                    guard.driveVector = desired.magnitude > 0.2f
+                    input.driveVector = desired.magnitude > 0.2f
                         ? desired.normalized : Vector3.zero;
                     // Press jump once when grounded within 3m of the window.
                     if (initialJump && windowFace.HasValue
@@ -1531,7 +1526,7 @@ namespace MW2Highrise
                         record.jumpCommandElapsed = elapsed;
                         record.jumpCommandFaceDistance = faceDistance;
                     }
-                    guard.wantsJump = jumpPulse;
+                    input.wantsJump = jumpPulse;
                     record.jumpRequested |= jumpPulse;
                     yield return null;
                 }
@@ -1548,14 +1543,14 @@ namespace MW2Highrise
 
             void Restore()
             {
-                if (guard)
+                if (input)
                 {
-                    guard.driveVector = Vector3.zero;
-                    guard.wantsJump = false;
+                    input.driveVector = Vector3.zero;
+                    input.wantsJump = false;
                 }
                 // The Feather is removed only if it was given, so the test never takes away an
                 // item the player already had.
-                if (unpairedFeather && verificationInventory)
+                if (featherGiven && verificationInventory)
                 {
                     verificationInventory.RemoveItem(
                         RoR2Content.Items.Feather.itemIndex, 1);
@@ -1820,10 +1815,10 @@ namespace MW2Highrise
             yield return null;
             yield return new WaitForSecondsRealtime(0.35f);
             yield return null;
-            HighriseWorld probe = FindObjectOfType<HighriseWorld>();
-            if (probe && probe.Layout != null)
+            HighriseWorld world = FindObjectOfType<HighriseWorld>();
+            if (world && world.Layout != null)
             {
-                probe.CaptureViews(null);
+                world.CaptureViews(null);
                 Log.LogInfo("HIGHRISE TEST delayed failure progress renders saved; validation remains failed.");
             }
             Application.Quit(2);
@@ -1862,7 +1857,7 @@ namespace MW2Highrise
             if (!Run.instance) { Check("native run", false, ""); Application.Quit(2); yield break; }
 
             bool populated = false;
-            Action<SceneDirector> director = value =>
+            Action<SceneDirector> onPopulated = value =>
             {
                 if (value && value.gameObject.scene.name == SceneName)
                 {
@@ -1872,7 +1867,7 @@ namespace MW2Highrise
                 }
             };
             HighriseWorld map = null;
-            SceneDirector.onPostPopulateSceneServer += director;
+            SceneDirector.onPostPopulateSceneServer += onPopulated;
             try
             {
                 // Completion is taken from the native post-populate event for this scene, waiting
@@ -1889,19 +1884,19 @@ namespace MW2Highrise
             }
             finally
             {
-                SceneDirector.onPostPopulateSceneServer -= director;
+                SceneDirector.onPostPopulateSceneServer -= onPopulated;
             }
-            bool spawned = populated
+            bool settled = populated
                 && Stage.instance && Stage.instance.sceneDef
                 && Stage.instance.sceneDef.cachedName == SceneName;
-            Check("native scene director settled", spawned,
+            Check("native scene director settled", settled,
                 "populationCompleted=" + populated
                 + " stage=" + (Stage.instance && Stage.instance.sceneDef
                     ? Stage.instance.sceneDef.cachedName : "missing")
                 + " frame=" + Time.frameCount);
             Check("gameplay ready", map && map.Ready
                 && SceneManager.GetActiveScene().name == SceneName, "");
-            if (!spawned || !map || !map.Ready)
+            if (!settled || !map || !map.Ready)
             {
                 Application.Quit(2);
                 yield break;
@@ -1941,7 +1936,7 @@ namespace MW2Highrise
             player.gameObject.AddComponent<HighriseTestInput>();
 
             // Test-only timed invulnerability. No profile, character or body data is modified.
-            player.AddTimedBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility, 400f);
+            player.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 400f);
 
             Vector3 spawn = map.StandingPoint(HighriseLayout.V(map.Layout.spawn), player);
             TeleportHelper.TeleportBody(player,
@@ -1954,12 +1949,12 @@ namespace MW2Highrise
             // the native master and follow the new instance if it changed.
             CharacterBody current = playerUser && playerUser.master
                 ? playerUser.master.GetBody() : null;
-            bool playerRestored = NativeValidationBodyReady(playerUser, current);
+            bool playerStable = NativeValidationBodyReady(playerUser, current);
             Check("native player stable after settle",
-                playerRestored,
+                playerStable,
                 "oldInstance=" + (player ? player.GetInstanceID() : 0)
                 + " currentInstance=" + (current ? current.GetInstanceID() : 0));
-            if (!playerRestored)
+            if (!playerStable)
             {
                 LogNativePlayerBootstrap("lost-before-capture");
                 Application.Quit(2);
@@ -1972,15 +1967,15 @@ namespace MW2Highrise
                 if (!player.GetComponent<HighriseTestInput>())
                     player.gameObject.AddComponent<HighriseTestInput>();
                 player.AddTimedBuff(
-                    RoR2.RoR2Content.Buffs.HiddenInvincibility, 400f);
+                    RoR2Content.Buffs.HiddenInvincibility, 400f);
             }
 
             map.CaptureViews(player);
             Check("physical graph", map.WriteValidation(), "");
-            if (!(SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null))
+            if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
                 Check("native player rendering", map.NativePlayerRenderReady, "");
-            Check("native ground graph", RoR2.SceneInfo.instance
-                && RoR2.SceneInfo.instance.groundNodes && map.Ground.Count > 0,
+            Check("native ground graph", SceneInfo.instance
+                && SceneInfo.instance.groundNodes && map.Ground.Count > 0,
                 "nodes=" + map.Ground.Count + " links="
                 + map.GroundResult.links);
             Check("native ground sections supported", map.Layout.allowDisconnectedGroundSections
@@ -1988,8 +1983,8 @@ namespace MW2Highrise
                 "components=" + map.GroundResult.components + " excluded="
                 + map.GroundResult.excluded + " explicitSectionPlacement="
                 + map.Layout.allowDisconnectedGroundSections);
-            Check("native air graph", RoR2.SceneInfo.instance
-                && RoR2.SceneInfo.instance.airNodes && map.AirResult.positions.Count > 0,
+            Check("native air graph", SceneInfo.instance
+                && SceneInfo.instance.airNodes && map.AirResult.positions.Count > 0,
                 "nodes=" + map.AirResult.positions.Count);
             yield return TestSurvivorRoutes(map, player);
             // Body loss during the routes is reported, never retargeted.
@@ -2075,7 +2070,6 @@ namespace MW2Highrise
                 QueryTriggerInteraction.Ignore),
                 "position=" + tp.transform.position);
             yield return TestBossRoster(map, player);
-            bool encounterWaitsValid = false;
             tp.OnInteractionBegin(player.GetComponent<Interactor>());
             yield return new WaitForSecondsRealtime(10f);
             if (!NativeValidationBodyReady(playerUser, player))
@@ -2084,12 +2078,12 @@ namespace MW2Highrise
                     "lost during encounter startup");
                 Application.Quit(2); yield break;
             }
-            encounterWaitsValid = tp.bossGroup
+            bool bossesSpawned = tp.bossGroup
                 && tp.bossGroup.combatSquad.memberCount > 0;
-            Check("native teleporter bosses", encounterWaitsValid,
+            Check("native teleporter bosses", bossesSpawned,
                 "count=" + (tp.bossGroup
                     ? tp.bossGroup.combatSquad.memberCount : 0));
-            if (encounterWaitsValid)
+            if (bossesSpawned)
             {
                 foreach (CharacterMaster boss in tp.bossGroup.combatSquad.readOnlyMembersList)
                 {
@@ -2233,10 +2227,10 @@ namespace MW2Highrise
                 yield break;
             }
 
-            RoR2.BodyIndex commando = BodyCatalog.FindBodyIndex("CommandoBody");
-            GameObject commandoPrefab = commando == RoR2.BodyIndex.None
+            BodyIndex commando = BodyCatalog.FindBodyIndex("CommandoBody");
+            GameObject commandoPrefab = commando == BodyIndex.None
                 ? null : BodyCatalog.GetBodyPrefab(commando);
-            if (commando == RoR2.BodyIndex.None || !commandoPrefab
+            if (commando == BodyIndex.None || !commandoPrefab
                 || !commandoPrefab.GetComponent<CharacterBody>())
             {
                 Log.LogError("HIGHRISE player bootstrap native Commando catalog prefab missing.");
