@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MW2Highrise;
@@ -94,8 +95,8 @@ namespace Tests
                     (loaded.links, loaded.jumpLinks, loaded.excluded, loaded.components));
                 Assert.Equal(Game.Field<NodeGraph.Link[]>(saved.graph, "links"), Game.Field<NodeGraph.Link[]>(loaded.graph, "links"));
                 Assert.Equal(Game.Field<bool[]>(saved.graph, "openGates"), Game.Field<bool[]>(loaded.graph, "openGates"));
-                Assert.Equal(Game.Field<System.Collections.Generic.List<string>>(saved.graph, "gateNames"),
-                    Game.Field<System.Collections.Generic.List<string>>(loaded.graph, "gateNames"));
+                Assert.Equal(Game.Field<List<string>>(saved.graph, "gateNames"),
+                    Game.Field<List<string>>(loaded.graph, "gateNames"));
                 var before = Game.Field<NodeGraph.Node[]>(saved.graph, "nodes");
                 var after = Game.Field<NodeGraph.Node[]>(loaded.graph, "nodes");
                 for (int i = 0; i < before.Length; i++)
